@@ -158,11 +158,9 @@ namespace ValviZo
         public override void Write(byte[] buffer, int offset, int count)
         {
             // read the current buffer
-            var countBytes = buffer.Length;
-            // The whole buffer is copied and decoded from index 0, not from offset for count
-            // bytes.
+            var countBytes = count;
             var currentBuffer = new byte[countBytes];
-            Buffer.BlockCopy(buffer, 0, currentBuffer, 0, countBytes);
+            Buffer.BlockCopy(buffer, offset, currentBuffer, 0, countBytes);
 
             // get the string representation of the current buffer
             var content = Encoding.UTF8.GetString(currentBuffer).Trim();

@@ -52,6 +52,15 @@ namespace ValviZo
         }
 
         [Fact]
+        public void WritesOnlyCountBytesFromOffset()
+        {
+            var wrapped = new MemoryStream();
+            var bytes = Encoding.UTF8.GetBytes("xx <p>a</p> yy");
+            new CompressedStream(wrapped, new[] { "a" }).Write(bytes, 2, 10);
+            Assert.Equal("<p></p>", Encoding.UTF8.GetString(wrapped.ToArray()));
+        }
+
+        [Fact]
         public void PassesOtherCallsToWrappedStream()
         {
             var wrapped = new MemoryStream();
