@@ -31,10 +31,15 @@ namespace ValviZo
 
         /// <summary>
         /// When true <see cref="CompressedStream"/> performs a number of regular expression operations on the html markup (<see cref="Stream.Write"/>).
-        ///  Tabs, spaces and returns are removed; as such html pages will no longer be
+        ///  Runs of tabs, spaces and returns shrink to one space or line break; as such html pages will no longer be
         ///  human readable. Html comments are also removed when <see cref="_removeHtmlComments"/> is true.
         /// </summary>
         private readonly bool _compressHtml;
+
+        /// <summary>
+        /// Keeps the bytes of a character split across two Write calls until the rest arrives.
+        /// </summary>
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         /// <summary>
         /// CompressedStream constructor.  Entire list of arguments can be sent.
@@ -95,16 +100,16 @@ namespace ValviZo
         }
 
         /// <summary>
-        /// CanRead, CanSeek and CanWrite always report true, whatever the wrapped stream supports.
+        /// CanRead and CanSeek report what the wrapped stream supports; CanWrite always reports true.
         /// </summary>
         public override bool CanRead
         {
-            get { return true; }
+            get { return _stream.CanRead; }
         }
 
         public override bool CanSeek
         {
-            get { return true; }
+            get { return _stream.CanSeek; }
         }
 
         public override bool CanWrite
@@ -153,7 +158,7 @@ namespace ValviZo
 
         /// <summary>
         /// Each call is processed on its own, so a token or comment split across two Write calls is
-        /// not matched. Leading and trailing whitespace is trimmed from every chunk.
+        /// not matched.
         /// </summary>
         public override void Write(byte[] buffer, int offset, int count)
         {
@@ -163,7 +168,8 @@ namespace ValviZo
             Buffer.BlockCopy(buffer, offset, currentBuffer, 0, countBytes);
 
             // get the string representation of the current buffer
-            var content = Encoding.UTF8.GetString(currentBuffer).Trim();
+            var chars = new char[_decoder.GetCharCount(currentBuffer, 0, countBytes)];
+            var content = new string(chars, 0, _decoder.GetChars(currentBuffer, 0, countBytes, chars, 0));
 
             // perform any replacements
             if (_replacements != null)
@@ -194,10 +200,10 @@ namespace ValviZo
             // compress html
             if (_compressHtml) 
             {
-                // Carriage returns and line feeds become tabs first so that the single tab removal
-                // deletes all three; runs of two or more spaces then collapse to one. For example,
-                // "a\r\n    b" becomes "a b".
-                content = Regex.Replace(content.Replace('\r', '\t').Replace('\n', '\t').Replace("\t", string.Empty), "[ ]{2,}", " ");
+                // A run of whitespace holding a carriage return or line feed becomes one line feed, so
+                // words stay apart and a script line comment still ends; any other run of tabs and
+                // spaces becomes one space. For example, "a\r\n    b" becomes "a\nb".
+                content = Regex.Replace(Regex.Replace(content, "[ \t]*[\r\n][ \t\r\n]*", "\n"), "[ \t]+", " ");
             }
 
             // remove html comments
@@ -206,11 +212,12 @@ namespace ValviZo
                 // Only comments with a space after "<!--" and before "-->" match, and since "."
                 // does not cross line breaks, a comment spanning lines stays unless compression
                 // ran first. For example, "<!-- x -->" is removed but "<!--x-->" is not.
-                content = Regex.Replace(content, "<!-- .*? -->", string.Empty);
+                content = Regex.Replace(content, "<!-- .*? -->", string.Empty,
+                    _compressHtml ? RegexOptions.Singleline : RegexOptions.None);
             }
 
             // get the bytes back from the string content
-            currentBuffer = Encoding.UTF8.GetBytes(content.Trim());
+            currentBuffer = Encoding.UTF8.GetBytes(content);
 
             // write it out
             _stream.Write(currentBuffer, 0, currentBuffer.Length);

@@ -39,7 +39,8 @@ namespace ValviZo
         [Fact]
         public void CompressesHtmlWhitespace()
         {
-            Assert.Equal("<p>a b</p><p>c d</p>", Filter("\t<p>a\r\n    b</p>\n<p>c  \td</p>\n", null, true, false));
+            Assert.Equal(" <p>a\nb</p>\n<script>// c d\ne()</script>\n",
+                Filter("\t<p>a\r\n    b</p>\n<script>// c  \td\ne()</script>\n", null, true, false));
         }
 
         [Theory]
@@ -57,7 +58,19 @@ namespace ValviZo
             var wrapped = new MemoryStream();
             var bytes = Encoding.UTF8.GetBytes("xx <p>a</p> yy");
             new CompressedStream(wrapped, new[] { "a" }).Write(bytes, 2, 10);
-            Assert.Equal("<p></p>", Encoding.UTF8.GetString(wrapped.ToArray()));
+            Assert.Equal(" <p></p> ", Encoding.UTF8.GetString(wrapped.ToArray()));
+        }
+
+        [Fact]
+        public void KeepsCharactersAndSpacesSplitAcrossWrites()
+        {
+            var wrapped = new MemoryStream();
+            var stream = new CompressedStream(wrapped, false);
+            var bytes = Encoding.UTF8.GetBytes("<p>a \u00e9</p>");
+            stream.Write(bytes, 0, 5);
+            stream.Write(bytes, 5, 1);
+            stream.Write(bytes, 6, bytes.Length - 6);
+            Assert.Equal("<p>a \u00e9</p>", Encoding.UTF8.GetString(wrapped.ToArray()));
         }
 
         [Fact]
