@@ -163,13 +163,12 @@ namespace ValviZo
         public override void Write(byte[] buffer, int offset, int count)
         {
             // read the current buffer
-            var countBytes = count;
-            var currentBuffer = new byte[countBytes];
-            Buffer.BlockCopy(buffer, offset, currentBuffer, 0, countBytes);
+            var currentBuffer = new byte[count];
+            Buffer.BlockCopy(buffer, offset, currentBuffer, 0, count);
 
             // get the string representation of the current buffer
-            var chars = new char[_decoder.GetCharCount(currentBuffer, 0, countBytes)];
-            var content = new string(chars, 0, _decoder.GetChars(currentBuffer, 0, countBytes, chars, 0));
+            var chars = new char[_decoder.GetCharCount(currentBuffer, 0, count)];
+            var content = new string(chars, 0, _decoder.GetChars(currentBuffer, 0, count, chars, 0));
 
             // perform any replacements
             if (_replacements != null)
